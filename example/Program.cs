@@ -59,8 +59,9 @@ namespace Vector.BackpackLock.Example
                     case "take": return Take(CharacterOf(words[1]), BackpackOf(words[2]));
                     case "key": return Frame(0f, (KeyCode)Enum.Parse(typeof(KeyCode), words[1], true));
                     case "faint":
-                        CharacterOf(words[1]).data.passedOut = true;
-                        CharacterOf(words[1]).data.lastPassedOut = Time.time;
+                        var fainted = CharacterOf(words[1]).data;
+                        fainted.passedOut = true;
+                        fainted.lastPassedOut = Time.time;
                         return $"actor {words[1]} passes out at {Time.time}";
                     case "die":
                         CharacterOf(words[1]).data.dead = true;
