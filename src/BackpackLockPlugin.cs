@@ -170,7 +170,7 @@ namespace Vector.BackpackLock
                 string key = BackpackKeyFromItem(item);
                 // Without a guid or view there is nothing stable to key the owner by, so the
                 // pickup is not tracked.
-                if (key == "") return;
+                if (key == NO_KEY) return;
 
                 // -1 marks an unknown actor; Photon actor numbers are positive, so it never
                 // matches a real player.
@@ -232,7 +232,7 @@ namespace Vector.BackpackLock
             int ownerActor = ResolveOwner(item, backpack, key);
 
             // Released (owner lost it): everyone can take
-            if (key != "" && _released.Contains(key))
+            if (key != NO_KEY && _released.Contains(key))
             {
                 Logger.LogInfo($"[BackpackLock] backpack {key} released (ownership lost) -> allowing");
                 return false;
@@ -250,10 +250,10 @@ namespace Vector.BackpackLock
                 if (OwnerLostOwnershipPastGrace(ownerActor, key))
                 {
                     Logger.LogWarning($"[BackpackLock] owner {ownerActor} passed out past grace -> releasing backpack {key}");
-                    if (key != "") _released.Add(key);
+                    if (key != NO_KEY) _released.Add(key);
                     // Dropping the mapping means the next field pickup registers a fresh owner
                     // even in First mode.
-                    if (key != "") _owners.Remove(key);
+                    if (key != NO_KEY) _owners.Remove(key);
                     return false; // let it through now that it's released
                 }
             }
@@ -290,7 +290,7 @@ namespace Vector.BackpackLock
             }
 
             // Dropped: stored first owner wins, else current view owner
-            if (key != "" && _owners.TryGetValue(key, out var stored))
+            if (key != NO_KEY && _owners.TryGetValue(key, out var stored))
                 return stored;
             if (backpack.view != null && backpack.view.Owner != null)
                 return backpack.view.Owner.ActorNumber;
@@ -347,7 +347,7 @@ namespace Vector.BackpackLock
             }
             catch { /* keep fallback */ }
             // The "g:" and "v:" prefixes keep guid keys and view keys from colliding.
-            return backpack.view != null ? $"v:{backpack.view.ViewID}" : "";
+            return backpack.view != null ? $"v:{backpack.view.ViewID}" : NO_KEY;
         }
 
         private string BackpackKeyFromItem(Item item)
@@ -360,7 +360,7 @@ namespace Vector.BackpackLock
             catch { }
             // Mirrors BackpackKey's prefixes so the registered key matches the one looked up from
             // inside the backpack.
-            return item.photonView != null ? $"v:{item.photonView.ViewID}" : "";
+            return item.photonView != null ? $"v:{item.photonView.ViewID}" : NO_KEY;
         }
 
         // ---------------------------------------------------------------
