@@ -122,14 +122,10 @@ namespace Vector.BackpackLock
         /// </summary>
         public void LogRequestPickup(Item item, PhotonView characterView)
         {
-            // Computed before the null check but guarded by it, so a null item never reaches
-            // backpackReference.
-            bool fromBackpack = item != null && item.backpackReference.IsSome;
-
             if (item == null)
                 return;
 
-            if (!fromBackpack)
+            if (!item.backpackReference.IsSome)
             {
                 // Field pickup: record the owner if the item is itself a backpack
                 RegisterBackpackPickup(item, characterView);
@@ -148,10 +144,9 @@ namespace Vector.BackpackLock
             string backpackKey = BackpackKey(backpack);
 
             Logger.LogInfo(
-                $"[BackpackLock] INTERCEPT method=Item::RequestPickup rpcName=RequestPickup | " +
+                "[BackpackLock] INTERCEPT method=Item::RequestPickup rpcName=RequestPickup | " +
                 $"item={item.name} itemID={item.itemID} slotID={slotID} key={backpackKey} " +
-                $"backpackType=" +
-                (fromWorn ? "Equipped(worn)" : "Item(dropped)") +
+                $"backpackType={(fromWorn ? "Equipped(worn)" : "Item(dropped)")}" +
                 $" | localPlayer={LocalPlayerName()} | interactingPlayer={requester} | backpackOwner={backpackOwner}");
         }
 
@@ -164,8 +159,7 @@ namespace Vector.BackpackLock
         {
             try
             {
-                bool isBackpackItem = item.GetComponent<Backpack>() != null;
-                if (!isBackpackItem) return;
+                if (item.GetComponent<Backpack>() == null) return;
 
                 string key = BackpackKeyFromItem(item);
                 // Without a guid or view there is nothing stable to key the owner by, so the
@@ -302,9 +296,8 @@ namespace Vector.BackpackLock
             try
             {
                 if (!LoseOwnershipOnFaint.Value) return false;
-                Character ownerChar = null;
                 // If the character cannot be found, the owner keeps ownership.
-                if (!PlayerHandler.TryGetCharacter(ownerActor, out ownerChar) || ownerChar == null || ownerChar.data == null)
+                if (!PlayerHandler.TryGetCharacter(ownerActor, out var ownerChar) || ownerChar == null || ownerChar.data == null)
                     return false;
 
                 bool passedOut = ownerChar.data.passedOut || ownerChar.data.fullyPassedOut;
@@ -342,7 +335,7 @@ namespace Vector.BackpackLock
                 // path and through BackpackKeyFromItem must produce the same key for the ownership
                 // map to match.
                 var data = backpack.GetItemInstanceData();
-                if (data != null && data.guid != System.Guid.Empty)
+                if (data != null && data.guid != Guid.Empty)
                     return $"g:{data.guid}";
             }
             catch { /* keep fallback */ }

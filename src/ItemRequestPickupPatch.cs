@@ -21,8 +21,7 @@ namespace Vector.BackpackLock
             // Logging runs before the decision because it also records backpack ownership on field
             // pickups, which later decisions depend on.
             plugin.LogRequestPickup(__instance, characterView);
-            bool block = plugin.ShouldBlock(__instance, characterView);
-            if (!block)
+            if (!plugin.ShouldBlock(__instance, characterView))
                 return true;
 
             plugin.LogWarningText($"[BackpackLock] BLOCKED pickup of '{__instance.name}' from backpack by " +
