@@ -261,7 +261,7 @@ namespace Vector.BackpackLock
 
         /// <summary>
         /// Resolve the backpack owner actor: equipped -> wearer's character PhotonView; dropped ->
-        /// stored first-pickup mapping, falling back to the backpack's own view owner (current holder).
+        /// stored pickup mapping, falling back to the backpack's own view owner (current holder).
         /// </summary>
         private int ResolveOwner(Item item, BackpackReference backpack, string key)
         {
@@ -283,7 +283,7 @@ namespace Vector.BackpackLock
                 return -1;
             }
 
-            // Dropped: stored first owner wins, else current view owner
+            // Dropped: stored owner wins, else current view owner
             if (key != NO_KEY && _owners.TryGetValue(key, out var stored))
                 return stored;
             if (backpack.view != null && backpack.view.Owner != null)
